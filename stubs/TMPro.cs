@@ -1,0 +1,7 @@
+// Stand-in for TextMeshPro: a label's text only.
+namespace TMPro;
+
+public class TextMeshProUGUI
+{
+    public string text { get; set; } = "";
+}

@@ -1,13 +1,17 @@
 // Does the host's part: loads the plug-in as BepInEx does, then plays the stand-in game's screens
 // with one player and prints what each shows. Writes BepInEx/config/ under the working directory.
 using System;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using YARG.Core.Audio;
 using YARG.Core.Game;
 using YARG.Gameplay;
+using YARG.Localization;
 using YARG.Menu.DifficultySelect;
 using YARG.Player;
+using YARG.Settings;
+using YARG.Settings.Metadata;
 using YargStageMode;
 
 var plugin = new Plugin();
@@ -43,6 +47,24 @@ Console.WriteLine("\n== Song starts ==");
 var song = new GameManager();
 song.SendMessage("Awake");
 PrintStems();
+
+Console.WriteLine("\n== Settings -> Sound ==");
+foreach (var metadata in SettingsManager.GetTabByName("Sound")!.Settings)
+{
+    Console.WriteLine(metadata switch
+    {
+        HeaderMetadata header => $"-- {Localize.Key("Settings.Header", header.HeaderName)} --",
+        FieldMetadata field => $"{Localize.Key($"Settings.Setting.{field.FieldName}", "Name")}: {SettingsManager.GetSettingByName(field.FieldName)?.Value:F2}",
+        _ => metadata.ToString(),
+    });
+}
+Console.WriteLine("Moving Stage Bass Volume to 0.5.");
+SettingsManager.GetSettingByName("StageModeBassVolume")!.Value = 0.5f;
+PrintStems();
+Console.WriteLine("Config [StageMix] BassVolume = " + plugin.Config.Bind("StageMix", "BassVolume", 0f).Value);
+File.Delete("BepInEx/config/com.yarg.stagemode.cfg");
+SettingsManager.SaveSettings();
+Console.WriteLine("The game saves its settings; the plug-in's config file is written again: " + File.Exists("BepInEx/config/com.yarg.stagemode.cfg"));
 
 var drums = plugin.Config.Bind("StageMix", "DrumsVolume", 1f);
 float edited = drums.Value == 0.6f ? 0.8f : 0.6f;

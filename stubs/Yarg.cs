@@ -2,7 +2,9 @@
 // settings, with no rendering or input.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.Json;
 using TMPro;
 using UnityEngine;
 using YARG.Core.Audio;
@@ -45,7 +47,7 @@ namespace YARG.Gameplay
         {
             private readonly SongStem _stem = stem;
 
-            public double GetVolumeSetting() => SettingsManager.Settings.VolumeOf(_stem).Value;
+            public double GetVolumeSetting() => SettingsManager.GetSettingByName($"{_stem}Volume")!.Value;
         }
     }
 }
@@ -145,9 +147,6 @@ namespace YARG.Settings
         public VolumeSetting DrumsVolume { get; } = Stem(SongStem.Drums);
         public VolumeSetting CrowdVolume { get; } = Stem(SongStem.Crowd);
 
-        internal VolumeSetting VolumeOf(SongStem stem) =>
-            (VolumeSetting)typeof(SettingsContainer).GetProperty($"{stem}Volume")!.GetValue(this)!;
-
         private static VolumeSetting Stem(SongStem stem) => new(1f, v => GlobalAudioHandler.SetVolumeSetting(stem, v));
     }
 
@@ -159,6 +158,13 @@ namespace YARG.Settings
         public static SettingsContainer Settings { get; } = new();
 
         public static MetadataTab? GetTabByName(string name) => name == SoundTab.Name ? SoundTab : null;
+
+        /// <summary>The settings screen finds the setting of each field by the field's name.</summary>
+        public static VolumeSetting? GetSettingByName(string name) =>
+            typeof(SettingsContainer).GetProperty(name)?.GetValue(Settings) as VolumeSetting;
+
+        public static void SaveSettings() => File.WriteAllText("settings.json", JsonSerializer.Serialize(
+            typeof(SettingsContainer).GetProperties().ToDictionary(p => p.Name, p => GetSettingByName(p.Name)!.Value)));
     }
 }
 

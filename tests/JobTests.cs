@@ -88,6 +88,28 @@ public class JobTests
     }
 
     [Fact]
+    public void SoundSettings_ShowTheStageSlidersAfterVolume_AndAMovedSliderReachesMixAudioAndConfig()
+    {
+        using var game = new Game();
+        var tab = SettingsManager.GetTabByName("Sound")!.Settings;
+        Assert.Equal(new[] { "Volume", "StageMode", "Other" }, tab.OfType<HeaderMetadata>().Select(h => h.HeaderName));
+        var stage = tab.SkipWhile(m => m is not HeaderMetadata { HeaderName: "StageMode" }).Skip(1).Take(8).Cast<FieldMetadata>().ToArray();
+        Assert.Equal(StageModeMix.Stems.Select(s => s.DefaultVolume), stage.Select(f => SettingsManager.GetSettingByName(f.FieldName)!.Value));
+        Assert.Equal(1f, SettingsManager.GetSettingByName("BassVolume")!.Value);
+
+        Plugin.ModifierState.SetEnabledForProfile(game.Profile.Id, true);
+        new GameManager().SendMessage("Awake");
+        SettingsManager.GetSettingByName("StageModeBassVolume")!.Value = 0.5f;
+        Assert.Equal(0.5f, Plugin.Mix.GetVolume(SongStem.Bass));
+        Assert.Equal(0.5, Game.Audio(SongStem.Bass), 3);
+        Assert.Equal(0.5f, game.Plugin.Config.Bind("StageMix", "BassVolume", 0f).Value);
+
+        File.Delete(Game.ConfigPath);
+        SettingsManager.SaveSettings();
+        Assert.Contains("BassVolume = 0.5", File.ReadAllText(Game.ConfigPath));
+    }
+
+    [Fact]
     public void ConfigEdit_ReachesTheMix_AndTheAudioWhileActive()
     {
         using var game = new Game();

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Xunit;
 using YARG.Core.Audio;
 using YARG.Core.Game;
 using YARG.Menu.DifficultySelect;
 using YARG.Player;
+using YARG.Settings;
+using YARG.Settings.Metadata;
 
 namespace YargStageMode.Tests;
 
@@ -71,6 +74,15 @@ public class RuleTests
         Assert.False(Plugin.ModifierState.IsEnabledForAnyPlayer(new[] { sittingOut, noProfile }));
         Assert.True(Plugin.ModifierState.IsEnabledForAnyPlayer(new[] { noProfile, new YargPlayer(game.Profile) }));
         Assert.False(Plugin.ModifierState.IsEnabledForAnyPlayer(Array.Empty<YargPlayer>()));
+    }
+
+    [Fact]
+    public void StageSection_IsNeverInsertedTwice()
+    {
+        using var game = new Game();
+        typeof(Patches.SettingsIntegration).GetField("_tabsInjected", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        Patches.SettingsIntegration.EnsureInjectedIntoSoundTab();
+        Assert.Single(SettingsManager.GetTabByName("Sound")!.Settings, m => m is HeaderMetadata { HeaderName: "StageMode" });
     }
 
     [Fact]

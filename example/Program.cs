@@ -9,6 +9,7 @@ using YARG.Core.Game;
 using YARG.Gameplay;
 using YARG.Localization;
 using YARG.Menu.DifficultySelect;
+using YARG.Menu.Pause;
 using YARG.Player;
 using YARG.Settings;
 using YARG.Settings.Metadata;
@@ -72,9 +73,19 @@ Console.WriteLine($"\n== Config manager: [StageMix] DrumsVolume {drums.Value} ->
 drums.Value = edited;
 PrintStems();
 
+Console.WriteLine("\n== Pause -> Quick Settings ==");
+var quickSettings = new QuickSettingsMenu();
+quickSettings.Open();
+Console.WriteLine(string.Join(", ", quickSettings.Items.Select(i => $"{i.Label} {i.Setting.Value:F2}")));
+Console.WriteLine($"Moving {quickSettings.Items[^1].Label} to 0.3.");
+quickSettings.Items[^1].Setting.Value = 0.3f;
+PrintStems();
+
 Console.WriteLine("\n== Song ends ==");
 song.SendMessage("OnDestroy");
 PrintStems();
+quickSettings.Open();
+Console.WriteLine("Pause -> Quick Settings: " + string.Join(", ", quickSettings.Items.Select(i => $"{i.Label} {i.Setting.Value:F2}")));
 
 Console.WriteLine("\n== Plug-in unloads ==");
 plugin.SendMessage("OnDestroy");

@@ -71,7 +71,10 @@ namespace YARG.Localization
         static LocalizationManager()
         {
             foreach (var stem in Enum.GetNames<SongStem>())
+            {
                 _localizationMap[$"Settings.Setting.{stem}Volume.Name"] = $"{stem} Volume";
+                _localizationMap[$"Settings.Setting.{stem}Volume.PauseName"] = stem;
+            }
         }
 
         /// <summary>A key with no text shows as itself.</summary>
@@ -289,5 +292,26 @@ namespace YARG.Menu.DifficultySelect
             item.Initialize(text, active, onToggle);
             _navGroup.AddNavigatable(item);
         }
+    }
+}
+
+namespace YARG.Menu.Pause
+{
+    /// <summary>The pause menu's quick settings: a slider per stem volume.</summary>
+    public class QuickSettingsMenu : MonoBehaviour
+    {
+        private readonly List<(string Label, VolumeSetting Setting)> _items = new();
+
+        public IReadOnlyList<(string Label, VolumeSetting Setting)> Items => _items;
+
+        public void Open()
+        {
+            _items.Clear();
+            foreach (var stem in Enum.GetNames<SongStem>())
+                AddSetting($"{stem}Volume");
+        }
+
+        private void AddSetting(string settingName) => _items.Add(
+            (Localize.Key($"Settings.Setting.{settingName}", "PauseName"), SettingsManager.GetSettingByName(settingName)!));
     }
 }

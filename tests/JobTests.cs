@@ -6,6 +6,7 @@ using Xunit;
 using YARG.Core.Audio;
 using YARG.Core.Game;
 using YARG.Gameplay;
+using YARG.Menu.Pause;
 using YARG.Settings;
 using YARG.Settings.Metadata;
 
@@ -122,6 +123,23 @@ public class JobTests
         new GameManager().SendMessage("Awake");
         bass.Value = 0.4f;
         Assert.Equal(0.4, Game.Audio(SongStem.Bass), 3);
+    }
+
+    [Fact]
+    public void PauseQuickSettings_AreTheStageOnesOnlyWhileStageModeIsActive()
+    {
+        using var game = new Game();
+        var quickSettings = new QuickSettingsMenu();
+        quickSettings.Open();
+        Assert.Equal(("Drums", SettingsManager.Settings.DrumsVolume), quickSettings.Items[6]);
+
+        Plugin.ModifierState.SetEnabledForProfile(game.Profile.Id, true);
+        new GameManager().SendMessage("Awake");
+        quickSettings.Open();
+        Assert.Equal(StageModeMix.Stems.Select(s => s.PauseName).Order(), quickSettings.Items.Select(i => i.Label).Order());
+        quickSettings.Items[6].Setting.Value = 0.25f;
+        Assert.Equal(0.25, Game.Audio(SongStem.Drums), 3);
+        Assert.Equal(1f, SettingsManager.Settings.DrumsVolume.Value);
     }
 
     [Fact]

@@ -63,9 +63,10 @@ Console.WriteLine("Moving Stage Bass Volume to 0.5.");
 SettingsManager.GetSettingByName("StageModeBassVolume")!.Value = 0.5f;
 PrintStems();
 Console.WriteLine("Config [StageMix] BassVolume = " + plugin.Config.Bind("StageMix", "BassVolume", 0f).Value);
-File.Delete("BepInEx/config/com.yarg.stagemode.cfg");
+const string configPath = "BepInEx/config/com.yarg.stagemode.cfg";
+File.Delete(configPath);
 SettingsManager.SaveSettings();
-Console.WriteLine("The game saves its settings; the plug-in's config file is written again: " + File.Exists("BepInEx/config/com.yarg.stagemode.cfg"));
+Console.WriteLine("The game saves its settings; the plug-in's config file is written again: " + File.Exists(configPath));
 
 var drums = plugin.Config.Bind("StageMix", "DrumsVolume", 1f);
 float edited = drums.Value == 0.6f ? 0.8f : 0.6f;
@@ -76,7 +77,7 @@ PrintStems();
 Console.WriteLine("\n== Pause -> Quick Settings ==");
 var quickSettings = new QuickSettingsMenu();
 quickSettings.Open();
-Console.WriteLine(string.Join(", ", quickSettings.Items.Select(i => $"{i.Label} {i.Setting.Value:F2}")));
+PrintQuickSettings();
 Console.WriteLine($"Moving {quickSettings.Items[^1].Label} to 0.3.");
 quickSettings.Items[^1].Setting.Value = 0.3f;
 PrintStems();
@@ -85,7 +86,8 @@ Console.WriteLine("\n== Song ends ==");
 song.SendMessage("OnDestroy");
 PrintStems();
 quickSettings.Open();
-Console.WriteLine("Pause -> Quick Settings: " + string.Join(", ", quickSettings.Items.Select(i => $"{i.Label} {i.Setting.Value:F2}")));
+Console.Write("Pause -> Quick Settings: ");
+PrintQuickSettings();
 
 Console.WriteLine("\n== Plug-in unloads ==");
 plugin.SendMessage("OnDestroy");
@@ -98,6 +100,8 @@ ModifierItem[] Items() =>
     Enumerable.Range(0, menu.Container.childCount).Select(i => menu.Container.GetChild(i).GetComponent<ModifierItem>()!).ToArray();
 
 void Print(ModifierItem[] list) => Console.WriteLine(string.Join("\n", list.Select(i => i.ToString())));
+
+void PrintQuickSettings() => Console.WriteLine(string.Join(", ", quickSettings.Items.Select(i => $"{i.Label} {i.Setting.Value:F2}")));
 
 void PrintStems() => Console.WriteLine("StemState.GetVolumeSetting / audio: " + string.Join(", ", Enum.GetValues<SongStem>()
     .Select(stem => $"{stem} {new GameManager.StemState(stem).GetVolumeSetting():F2}/{GlobalAudioHandler.GetVolumeSetting(stem):F2}")));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -42,12 +43,12 @@ internal sealed class Game : IDisposable
     public YargProfile Profile { get; } = new(Guid.NewGuid(), "Drummer");
     public DifficultySelectMenu Menu { get; } = new();
 
-    public string[] Shown() =>
-        Enumerable.Range(0, Menu.Container.childCount).Select(i => Menu.Container.GetChild(i).GetComponent<object>()!.ToString()!).ToArray();
+    public string[] Shown() => Children<object>().Select(c => c.ToString()!).ToArray();
 
-    public ModifierItem Item(string text) =>
-        Enumerable.Range(0, Menu.Container.childCount).Select(i => Menu.Container.GetChild(i).GetComponent<ModifierItem>()!)
-            .Single(item => item.ToString().EndsWith(text));
+    public ModifierItem Item(string text) => Children<ModifierItem>().Single(item => item.ToString().EndsWith(text));
+
+    private IEnumerable<T> Children<T>() where T : class =>
+        Enumerable.Range(0, Menu.Container.childCount).Select(i => Menu.Container.GetChild(i).GetComponent<T>()!);
 
     public static double Audio(SongStem stem) => GlobalAudioHandler.GetVolumeSetting(stem);
 

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using YARG.Core.Audio;
 using YARG.Settings;
+using YargStageMode.Patches;
 
 namespace YargStageMode;
 
@@ -21,9 +24,8 @@ public sealed class Plugin : BaseUnityPlugin
     internal static StageModeMix Mix { get; private set; } = null!;
 
     private Harmony? _harmony;
-    private readonly System.Collections.Generic.Dictionary<SongStem, BepInEx.Configuration.ConfigEntry<float>>
-        _stemConfigs = new();
-    private BepInEx.Configuration.ConfigEntry<string>? _enabledProfilesConfig;
+    private readonly Dictionary<SongStem, ConfigEntry<float>> _stemConfigs = new();
+    private ConfigEntry<string>? _enabledProfilesConfig;
 
     /// <summary>
     /// Order matters: Mix must exist before binding pushes saved values into it, the profile config
@@ -39,7 +41,7 @@ public sealed class Plugin : BaseUnityPlugin
         BindConfiguration();
 
         ModifierState = new StageModeModifierState(_enabledProfilesConfig!);
-        YargStageMode.Patches.SettingsIntegration.Initialize(Mix, OnStageVolumeChanged);
+        SettingsIntegration.Initialize(Mix, OnStageVolumeChanged);
 
         _harmony = new Harmony(PluginGuid);
         _harmony.PatchAll(typeof(Plugin).Assembly);
@@ -56,20 +58,19 @@ public sealed class Plugin : BaseUnityPlugin
                 "StageMix",
                 definition.ConfigKey,
                 definition.DefaultVolume,
-                new BepInEx.Configuration.ConfigDescription(
+                new ConfigDescription(
                     definition.Description + " Also controlled in YARG Settings -> Sound -> Stage Mode and Pause Quick Settings while Stage Mode is active.",
-                    new BepInEx.Configuration.AcceptableValueRange<float>(0f, 1f)));
+                    new AcceptableValueRange<float>(0f, 1f)));
 
             _stemConfigs[definition.Stem] = entry;
             // No live callback here: at load the stage mix is inactive, so this only seeds the
             // stored value.
             Mix?.SetVolume(definition.Stem, entry.Value);
 
-            var capturedStem = definition.Stem;
             // Config edits made while playing reach the audio when Stage Mode is active.
             entry.SettingChanged += (_, _) =>
             {
-                Mix?.SetVolume(capturedStem, entry.Value, ApplyLiveStemVolume);
+                Mix?.SetVolume(definition.Stem, entry.Value, ApplyLiveStemVolume);
             };
         }
 
@@ -116,7 +117,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         try
         {
-            YARG.Core.Audio.GlobalAudioHandler.SetVolumeSetting(stem, volume);
+            GlobalAudioHandler.SetVolumeSetting(stem, volume);
         }
         catch (Exception e)
         {

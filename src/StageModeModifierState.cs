@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using YARG.Player;
 
@@ -85,6 +86,6 @@ public sealed class StageModeModifierState
     /// </summary>
     private void SaveToConfigLocked()
     {
-        _configEntry.Value = string.Join(",", System.Linq.Enumerable.Select(_enabledProfiles, g => g.ToString("D")));
+        _configEntry.Value = string.Join(",", _enabledProfiles.Select(g => g.ToString("D")));
     }
 }

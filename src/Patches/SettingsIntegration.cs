@@ -35,13 +35,12 @@ internal static class SettingsIntegration
         for (int i = 0; i < StageModeMix.Stems.Length; i++)
         {
             var definition = StageModeMix.Stems[i];
-            var capturedStem = definition.Stem;
             // Sliders start from the Mix, which already holds the values loaded from config.
             float volume = mix.GetVolume(definition.Stem);
 
             VolumeSettings[definition.SettingName] = new VolumeSetting(
                 volume,
-                v => onVolumeChanged(capturedStem, v));
+                v => onVolumeChanged(definition.Stem, v));
         }
 
         EnsureInjectedIntoSoundTab();

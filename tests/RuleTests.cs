@@ -80,7 +80,7 @@ public class RuleTests
     public void StageSection_IsNeverInsertedTwice()
     {
         using var game = new Game();
-        typeof(Patches.SettingsIntegration).GetField("_tabsInjected", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        typeof(Patches.SettingsIntegration).GetField("_soundSectionInjected", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
         Patches.SettingsIntegration.EnsureInjectedIntoSoundTab();
         Assert.Single(SettingsManager.GetTabByName("Sound")!.Settings, m => m is HeaderMetadata { HeaderName: "StageMode" });
     }

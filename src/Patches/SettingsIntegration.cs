@@ -25,7 +25,7 @@ internal static class SettingsIntegration
 
     public const string StageModeHeaderName = "StageMode";
 
-    private static bool _tabsInjected;
+    private static bool _soundSectionInjected;
 
     public static void Initialize(StageModeMix mix, Action<SongStem, float> onVolumeChanged)
     {
@@ -57,13 +57,13 @@ internal static class SettingsIntegration
     /// </summary>
     public static void EnsureInjectedIntoSoundTab()
     {
-        if (_tabsInjected)
+        if (_soundSectionInjected)
             return;
 
         try
         {
             var tab = SettingsManager.GetTabByName("Sound") as MetadataTab;
-            // When the tab or the field is not found, _tabsInjected stays false so a later call
+            // When the tab or the field is not found, _soundSectionInjected stays false so a later call
             // can retry.
             if (tab == null || MetadataTabSettingsField == null)
                 return;
@@ -76,7 +76,7 @@ internal static class SettingsIntegration
                 // A section that is already present counts as done, so it is never inserted twice.
                 if (settingsList[i] is HeaderMetadata hm && hm.HeaderName == StageModeHeaderName)
                 {
-                    _tabsInjected = true;
+                    _soundSectionInjected = true;
                     return;
                 }
             }
@@ -110,7 +110,7 @@ internal static class SettingsIntegration
                 block.Add(new FieldMetadata(StageModeMix.Stems[i].SettingName, true, false));
 
             settingsList.InsertRange(insertIndex, block);
-            _tabsInjected = true;
+            _soundSectionInjected = true;
             Plugin.Log?.LogInfo("Registered 'Stage Mode' IEM volume sliders in Settings -> Sound.");
         }
         catch (Exception e)

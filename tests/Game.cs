@@ -10,7 +10,6 @@ using YARG.Menu.DifficultySelect;
 using YARG.Player;
 using YARG.Settings;
 using YARG.Settings.Types;
-using YargStageMode;
 
 // Harmony patches and the game's statics are process-wide.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -54,7 +53,7 @@ internal sealed class Game : IDisposable
 
     /// <summary>Runs a menu postfix on its own, for menus whose state the game cannot lay out.</summary>
     public static void Postfix(string name, DifficultySelectMenu menu) =>
-        AccessTools.Method(typeof(Plugin).Assembly.GetType("YargStageMode.Patches.ModifierMenuPatches"), name)
+        AccessTools.Method(typeof(Patches.ModifierMenuPatches), name)
             .Invoke(null, new object[] { menu });
 
     public void Dispose() => Plugin.SendMessage("OnDestroy");

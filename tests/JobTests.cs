@@ -12,7 +12,7 @@ using YARG.Settings.Metadata;
 
 namespace YargStageMode.Tests;
 
-/// <summary>One test a job of shared/JOBS.md, through Plugin.Awake and the patched stand-in game.</summary>
+/// <summary>One test for each of the plug-in's jobs, through Plugin.Awake and the patched stand-in game.</summary>
 public class JobTests
 {
     [Fact]
@@ -131,13 +131,13 @@ public class JobTests
         using var game = new Game();
         var quickSettings = new QuickSettingsMenu();
         quickSettings.Open();
-        Assert.Equal(("Drums", SettingsManager.Settings.DrumsVolume), quickSettings.Items[6]);
+        Assert.Equal(("Drums", SettingsManager.Settings.DrumsVolume), quickSettings.Items[(int)SongStem.Drums]);
 
         Plugin.ModifierState.SetEnabledForProfile(game.Profile.Id, true);
         new GameManager().SendMessage("Awake");
         quickSettings.Open();
         Assert.Equal(StageModeMix.Stems.Select(s => s.PauseName).Order(), quickSettings.Items.Select(i => i.Label).Order());
-        quickSettings.Items[6].Setting.Value = 0.25f;
+        quickSettings.Items[(int)SongStem.Drums].Setting.Value = 0.25f;
         Assert.Equal(0.25, Game.Audio(SongStem.Drums), 3);
         Assert.Equal(1f, SettingsManager.Settings.DrumsVolume.Value);
     }
